@@ -263,9 +263,9 @@ namespace BradaVel
             if (returnToDash)
             {
 
-                // Messages over 201 characters are cut to 200 plus "...". A 250-character message
-                // becomes 203 characters, while one of exactly 201 stays whole.
-                if (messageStr.Length > 201)
+                // Messages over 200 characters are cut to 200 plus "...". A 250-character message
+                // becomes 203 characters.
+                if (messageStr.Length > 200)
                 {
                     messageStr = messageStr.Substring(0, 200) + "...";
                 }

@@ -1,0 +1,261 @@
+using EvmeriaIMInstallerLte.IMKeyDeliveryAWS;
+using Microsoft.Win32;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Security.Principal;
+using System.Xml.Linq;
+
+namespace EvmeriaIMUpdate_Common
+{
+    /// <summary>
+    /// The steps that the updater runs. Every member catches its own exceptions and hands them
+    /// back as a failed entry, named after the member, for the form to log.
+    /// </summary>
+    public static class Common
+    {
+        public class LoggingObj
+        {
+            public string EventStr { get; set; }
+            public string MessageStr { get; set; }
+            public bool Success { get; set; }
+            public bool ReturnToDash { get; set; }
+        }
+
+        public class LoggingObjCollection : List<LoggingObj>
+        {
+            public void Add(string eventStr, string messageStr, bool success, bool returnToDash)
+            {
+                Add(new LoggingObj { EventStr = eventStr, MessageStr = messageStr, Success = success, ReturnToDash = returnToDash });
+            }
+        }
+
+        /// <summary>
+        /// Reads a value that the installed host keeps under HKLM\SOFTWARE\Evmeria; throws when it is missing.
+        /// </summary>
+        private static object hostValue(string name, string subKey = "")
+        {
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Evmeria" + subKey))
+            {
+                object value = key?.GetValue(name);
+                if (value == null)
+                {
+                    throw new Exception(@"HKEY_LOCAL_MACHINE\SOFTWARE\Evmeria" + subKey + " has no " + name);
+                }
+                return value;
+            }
+        }
+
+        /// <summary>
+        /// Reads one value and logs it (or what describe makes of it), or logs the error and hands
+        /// back the fallback.
+        /// </summary>
+        private static Tuple<T, LoggingObjCollection> logged<T>(string eventStr, Func<T> read, T fallback, bool returnToDash = true, Func<T, string> describe = null)
+        {
+            LoggingObjCollection log = new LoggingObjCollection();
+            try
+            {
+                T value = read();
+                log.Add(eventStr, describe == null ? value.ToString() : describe(value), true, returnToDash);
+                return Tuple.Create(value, log);
+            }
+            catch (Exception ex)
+            {
+                log.Add(eventStr, ex.Message, false, returnToDash);
+                return Tuple.Create(fallback, log);
+            }
+        }
+
+        /// <summary>
+        /// Runs one command; an exception becomes a failed entry on the dashboard.
+        /// </summary>
+        private static LoggingObjCollection run(string eventStr, Action<LoggingObjCollection> body)
+        {
+            LoggingObjCollection log = new LoggingObjCollection();
+            try
+            {
+                body(log);
+            }
+            catch (Exception ex)
+            {
+                log.Add(eventStr, ex.Message, false, true);
+            }
+            return log;
+        }
+
+        /// <summary>
+        /// The entries of a config section that belong to this release type.
+        /// </summary>
+        private static IEnumerable<XElement> entries(XDocument config, string section, string element, string releaseType)
+        {
+            return config.Descendants(section).Elements(element).Where(el => (string)el.Attribute("releasetype") == releaseType.ToLower());
+        }
+
+        public static Tuple<string, LoggingObjCollection> getNatCode(bool returnToDash)
+        {
+            return logged("getNatCode", () => (string)hostValue("NatCode"), "unknown", returnToDash);
+        }
+
+        public static Tuple<int, LoggingObjCollection> getClinSysID(bool returnToDash)
+        {
+            return logged("getClinSysID", () => Convert.ToInt32(hostValue("ClinSysID")), 0, returnToDash);
+        }
+
+        public static Tuple<string, LoggingObjCollection> getClinSysName(int clinSysID)
+        {
+            return logged("getClinSysName", () => (string)hostValue("Name", @"\ClinicalSystems\" + clinSysID), "unknown");
+        }
+
+        public static Tuple<string, LoggingObjCollection> getClinSysShortName(int clinSysID)
+        {
+            return logged("getClinSysShortName", () => (string)hostValue("ShortName", @"\ClinicalSystems\" + clinSysID), "unknown");
+        }
+
+        public static Tuple<string, LoggingObjCollection> getOperatingSystem()
+        {
+            return logged("getOperatingSystem", () => Environment.OSVersion.VersionString, "unknown");
+        }
+
+        public static Tuple<string, LoggingObjCollection> getUserName()
+        {
+            return logged("getUserName", () => Environment.UserName, "unknown");
+        }
+
+        public static Tuple<string, LoggingObjCollection> getMachineName()
+        {
+            return logged("getMachineName", () => Environment.MachineName, "unknown");
+        }
+
+        public static Tuple<string, LoggingObjCollection> LogLMISessionID()
+        {
+            return logged("LogLMISessionID", () => Process.GetCurrentProcess().SessionId.ToString(), "unknown");
+        }
+
+        public static Tuple<bool, LoggingObjCollection> ranAsAdmin()
+        {
+            return logged("ranAsAdmin", ranAsAdminNoLogging, false);
+        }
+
+        public static bool ranAsAdminNoLogging()
+        {
+            try
+            {
+                return new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator);
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Every run appends to the log; one that has grown past 5 MB is deleted.
+        /// </summary>
+        public static void removeLogFile(string folder)
+        {
+            try
+            {
+                foreach (string logFile in Directory.GetFiles(folder, "*.log"))
+                {
+                    if (new FileInfo(logFile).Length > 5 * 1024 * 1024)
+                    {
+                        File.Delete(logFile);
+                    }
+                }
+            }
+            catch
+            {
+                //The log stays
+            }
+        }
+
+        /// <summary>
+        /// Loads configName.xml from the program's folder; an empty document when it can't.
+        /// </summary>
+        public static Tuple<XDocument, LoggingObjCollection> readXMLconfig(string productName, string configName)
+        {
+            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, configName + ".xml");
+            return logged("readXMLconfig", () => XDocument.Load(path), new XDocument(), false, config => productName + " read " + path);
+        }
+
+        /// <summary>
+        /// The release type of the config's version entry whose number is this product's.
+        /// </summary>
+        public static Tuple<string, LoggingObjCollection> checkVersion(string productVersion, XDocument config, bool qa)
+        {
+            return logged("checkVersion", () =>
+            {
+                XElement version = config.Descendants("versions").Elements("version").FirstOrDefault(el => (string)el.Attribute("number") == productVersion);
+                if (version != null)
+                {
+                    return ((string)version.Attribute("releasetype")).ToLower();
+                }
+                if (qa)
+                {
+                    return "qa";
+                }
+                throw new Exception("Version " + productVersion + " is not listed in the config");
+            }, "", false, type => productVersion + " runs as a " + type + " release");
+        }
+
+        public static Tuple<string, LoggingObjCollection> getWebReference(XDocument config, string releaseType)
+        {
+            return logged("getWebReference", () => (string)entries(config, "webreferences", "webreference", releaseType).FirstOrDefault()?.Attribute("url")
+                ?? throw new Exception("No webreference for release type " + releaseType), "");
+        }
+
+        /// <summary>
+        /// Reports the run to IMKeyDelivery, at webReference when that is an absolute URL.
+        /// </summary>
+        public static Tuple<bool, LoggingObjCollection> IMKeyDeliverySuccess(string natCode, int clinSysID, string installerVersion, string message, bool result, string webReference)
+        {
+            return logged("IMKeyDeliverySuccess", () =>
+            {
+                using (IMKeyDeliveryService service = new IMKeyDeliveryService())
+                {
+                    if (Uri.IsWellFormedUriString(webReference, UriKind.Absolute))
+                    {
+                        service.Url = webReference;
+                    }
+                    if (!service.InstallResult(natCode, clinSysID, installerVersion, message, result))
+                    {
+                        throw new Exception(service.Url + " did not accept the report");
+                    }
+                    return true;
+                }
+            }, false, false);
+        }
+
+        private static LoggingObjCollection notYet(string member)
+        {
+            LoggingObjCollection log = new LoggingObjCollection();
+            log.Add(member, member + " is not implemented yet", false, true);
+            return log;
+        }
+
+        public static LoggingObjCollection StopService(string name, int seconds, int pauseMs) { return notYet("StopService"); }
+        public static LoggingObjCollection StartService(string name, int stopWaitSeconds, int startWaitSeconds) { return notYet("StartService"); }
+        public static LoggingObjCollection checkServiceStatus(string name, int seconds) { return notYet("checkServiceStatus"); }
+        public static LoggingObjCollection checkServiceStatusFinal(string name, int seconds, int startWaitMs) { return notYet("checkServiceStatusFinal"); }
+        public static LoggingObjCollection disableService(string name) { return notYet("disableService"); }
+        public static LoggingObjCollection UninstallService(string name) { return notYet("UninstallService"); }
+        public static string checkServiceExists(string name) { return "checkServiceExists is not implemented yet"; }
+        public static LoggingObjCollection InstallService(string name, string exePath) { return notYet("InstallService"); }
+        public static LoggingObjCollection checkA3Status() { return notYet("checkA3Status"); }
+        public static LoggingObjCollection restartPostGres() { return notYet("restartPostGres"); }
+        public static LoggingObjCollection KillProcess(string name, int onlyKill) { return notYet("KillProcess"); }
+        public static LoggingObjCollection ModifyINI(string path, string addIfMissing, string section, string entry) { return notYet("ModifyINI"); }
+        public static LoggingObjCollection DeleteFile(string folder, string file) { return notYet("DeleteFile"); }
+        public static LoggingObjCollection executeExecutable(string path, string param1, string param2, int sleepMs) { return notYet("executeExecutable"); }
+        public static LoggingObjCollection downloadFiles(XDocument config, string releaseType, string system) { return notYet("downloadFiles"); }
+        public static LoggingObjCollection updateRegulatorLteConfigAWS(XDocument config, string releaseType, string code) { return notYet("updateRegulatorLteConfigAWS"); }
+        public static LoggingObjCollection updateRegulatorConfigAWS(XDocument config, string releaseType, string code) { return notYet("updateRegulatorConfigAWS"); }
+        public static LoggingObjCollection evmeriaADC(string releaseType) { return notYet("evmeriaADC"); }
+        public static LoggingObjCollection evmeriaGuardian(string releaseType) { return notYet("evmeriaGuardian"); }
+        public static Tuple<string, LoggingObjCollection> checkSQLLogin() { return Tuple.Create("", notYet("checkSQLLogin")); }
+        public static LoggingObjCollection runCustomSQLFromXML(XDocument config, string releaseType, string name, int clinSysID) { return notYet("runCustomSQLFromXML"); }
+        public static LoggingObjCollection runDownloadedPGSQLFiles(XDocument config, string releaseType, string clinSysName, int clinSysID, bool qa, int port) { return notYet("runDownloadedPGSQLFiles"); }
+    }
+}
