@@ -18,13 +18,25 @@ namespace BradaVel.Tests
 
         public EndToEndRun()
         {
-            using (Process run = Process.Start(new ProcessStartInfo("bash", Path.Combine(Top, "stubs/run")) { UseShellExecute = false }))
-            {
-                Assert.True(run.WaitForExit(600000), "stubs/run did not finish in 10 minutes");
-            }
+            Shell("stubs/run");
             string log = File.ReadAllText(Path.Combine(Top, "src/bin/Debug/net48/EvmeriaIMInstallerLte.log"));
             Log = log.Substring(log.LastIndexOf("-------------------STARTED-------------------"));
             Reports = File.ReadAllText(Path.Combine(Work, "reports.jsonl"));
+        }
+
+        /// <summary>
+        /// Runs a bash command line with the stand-ins' state of the last run, and hands back its output.
+        /// </summary>
+        public static string Shell(string command)
+        {
+            ProcessStartInfo start = new ProcessStartInfo("bash", "-c \"" + command + "\"") { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = Top };
+            start.EnvironmentVariables["SC_STATE"] = Path.Combine(Work, "services");
+            using (Process process = Process.Start(start))
+            {
+                string output = process.StandardOutput.ReadToEnd();
+                Assert.True(process.WaitForExit(600000), command + " did not finish in 10 minutes");
+                return output;
+            }
         }
     }
 
@@ -52,6 +64,22 @@ namespace BradaVel.Tests
             Assert.Contains("IMKeyDeliverySuccess: True", run.Log);
             Assert.Contains("\"message\": \"NatCode: AB1 | ClinSysID: 27 | getClinSysName: Evmeria RIS | ", run.Reports);
             Assert.Contains("\"installerVersion\": \"1.0.0.0 - Evmeria Regulator TLS 1.2 Update\"", run.Reports);
+        }
+
+        [Fact]
+        public void ServiceCommands()
+        {
+            Assert.Contains("InstallService: [SC] CreateService SUCCESS", run.Log);
+            Assert.Contains("checkServiceStatus: Evmeria.Demo is running", run.Log);
+            Assert.Contains("StopService: Evmeria.Demo stopped", run.Log);
+            Assert.Contains("StartService: ***FAILED*** Evmeria.Demo did not start within 2 seconds: [SC] StartService FAILED 1058", run.Log);
+            Assert.Contains("UninstallService: [SC] DeleteService SUCCESS", run.Log);
+            Assert.Contains("UninstallService: Evmeria.Gone service does not exist", run.Log);
+            Assert.Contains("checkA3Status: A3 was started and is running", run.Log);
+            Assert.Contains("StopService: postgresql-x64-15 stopped", run.Log);
+            Assert.Contains("checkServiceStatusFinal: postgresql-x64-15 is running", run.Log);
+            Assert.Contains("FAILED 1060", EndToEndRun.Shell("stubs/sc query Evmeria.Demo"));
+            Assert.Contains("4  RUNNING", EndToEndRun.Shell("stubs/sc query A3"));
         }
     }
 }

@@ -6,6 +6,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.Principal;
+using System.Text.RegularExpressions;
+using System.Threading;
 using System.Xml.Linq;
 
 namespace EvmeriaIMUpdate_Common
@@ -228,6 +230,187 @@ namespace EvmeriaIMUpdate_Common
             }, false, false);
         }
 
+        /// <summary>
+        /// Runs Windows' sc with these arguments and hands back what it printed.
+        /// </summary>
+        private static string sc(string arguments)
+        {
+            ProcessStartInfo start = new ProcessStartInfo("sc", arguments) { UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true };
+            using (Process process = Process.Start(start))
+            {
+                string output = process.StandardOutput.ReadToEnd().Trim();
+                process.WaitForExit();
+                return output;
+            }
+        }
+
+        /// <summary>
+        /// Runs an sc command that answers SUCCESS, and logs its answer.
+        /// </summary>
+        private static void scCommand(string eventStr, string arguments, LoggingObjCollection log)
+        {
+            string output = sc(arguments);
+            log.Add(eventStr, output, output.Contains("SUCCESS"), true);
+        }
+
+        /// <summary>
+        /// The word on the STATE line of sc query; MISSING when sc answers 1060 (no such service).
+        /// </summary>
+        private static string serviceState(string name)
+        {
+            string output = sc("query \"" + name + "\"");
+            return output.Contains("FAILED 1060") ? "MISSING" : Regex.Match(output, @"STATE\s+:\s+\d+\s+(\w+)").Groups[1].Value;
+        }
+
+        /// <summary>
+        /// Polls the service each second, up to seconds, until it is in that state.
+        /// </summary>
+        private static bool waitForState(string name, string state, int seconds)
+        {
+            for (int waited = 0; serviceState(name) != state; waited++)
+            {
+                if (waited >= seconds)
+                {
+                    return false;
+                }
+                Thread.Sleep(1000);
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Stops the service and waits up to seconds for it, then pauses; a missing or stopped one is left.
+        /// </summary>
+        public static LoggingObjCollection StopService(string name, int seconds, int pauseMs)
+        {
+            return run("StopService", log =>
+            {
+                string state = serviceState(name);
+                if (state == "MISSING" || state == "STOPPED")
+                {
+                    log.Add("StopService", name + (state == "MISSING" ? " does not exist" : " is already stopped"), true, true);
+                    return;
+                }
+                string output = sc("stop \"" + name + "\"");
+                if (!waitForState(name, "STOPPED", seconds))
+                {
+                    throw new Exception(name + " did not stop within " + seconds + " seconds: " + output);
+                }
+                Thread.Sleep(pauseMs);
+                log.Add("StopService", name + " stopped", true, true);
+            });
+        }
+
+        /// <summary>
+        /// Lets a stop under way finish, starts the service and waits up to startWaitSeconds for it.
+        /// </summary>
+        public static LoggingObjCollection StartService(string name, int stopWaitSeconds, int startWaitSeconds)
+        {
+            return run("StartService", log =>
+            {
+                if (serviceState(name) == "STOP_PENDING")
+                {
+                    waitForState(name, "STOPPED", stopWaitSeconds);
+                }
+                string output = sc("start \"" + name + "\"");
+                if (!waitForState(name, "RUNNING", startWaitSeconds))
+                {
+                    throw new Exception(name + " did not start within " + startWaitSeconds + " seconds: " + output);
+                }
+                log.Add("StartService", name + " is running", true, true);
+            });
+        }
+
+        public static LoggingObjCollection checkServiceStatus(string name, int seconds)
+        {
+            return run("checkServiceStatus", log =>
+            {
+                bool running = waitForState(name, "RUNNING", seconds);
+                log.Add("checkServiceStatus", name + (running ? " is running" : " is not running after " + seconds + " seconds"), running, true);
+            });
+        }
+
+        /// <summary>
+        /// Waits up to seconds for the service to run; when it doesn't, starts it and waits startWaitMs more.
+        /// </summary>
+        private static LoggingObjCollection ensureRunning(string eventStr, string name, int seconds, int startWaitMs)
+        {
+            return run(eventStr, log =>
+            {
+                string started = "";
+                if (!waitForState(name, "RUNNING", seconds))
+                {
+                    started = sc("start \"" + name + "\"");
+                }
+                bool running = waitForState(name, "RUNNING", startWaitMs / 1000);
+                log.Add(eventStr, name + (started == "" ? "" : " was started and") + (running ? " is running" : " did not start: " + started), running, true);
+            });
+        }
+
+        public static LoggingObjCollection checkServiceStatusFinal(string name, int seconds, int startWaitMs)
+        {
+            return ensureRunning("checkServiceStatusFinal", name, seconds, startWaitMs);
+        }
+
+        /// <summary>
+        /// The A3 service must run: it is started when it doesn't and has 60 s to come up.
+        /// </summary>
+        public static LoggingObjCollection checkA3Status()
+        {
+            return ensureRunning("checkA3Status", "A3", 0, 60000);
+        }
+
+        public static LoggingObjCollection disableService(string name)
+        {
+            return run("disableService", log => scCommand("disableService", "config \"" + name + "\" start= disabled", log));
+        }
+
+        public static LoggingObjCollection UninstallService(string name)
+        {
+            return run("UninstallService", log =>
+            {
+                log.AddRange(StopService(name, 30, 0));
+                scCommand("UninstallService", "delete \"" + name + "\"", log);
+            });
+        }
+
+        /// <summary>
+        /// "true" or "false", or the error's message when sc can't be asked.
+        /// </summary>
+        public static string checkServiceExists(string name)
+        {
+            try
+            {
+                return (serviceState(name) != "MISSING").ToString().ToLower();
+            }
+            catch (Exception ex)
+            {
+                return ex.Message;
+            }
+        }
+
+        public static LoggingObjCollection InstallService(string name, string exePath)
+        {
+            return run("InstallService", log => scCommand("InstallService", "create \"" + name + "\" binPath= \"" + exePath + "\" start= auto", log));
+        }
+
+        /// <summary>
+        /// Stops and starts again the service whose name starts with postgresql.
+        /// </summary>
+        public static LoggingObjCollection restartPostGres()
+        {
+            return run("restartPostGres", log =>
+            {
+                Match service = Regex.Match(sc("query state= all"), @"SERVICE_NAME:\s*(postgresql\S*)", RegexOptions.IgnoreCase);
+                if (!service.Success)
+                {
+                    throw new Exception("No postgresql service is installed");
+                }
+                log.AddRange(StopService(service.Groups[1].Value, 60, 0));
+                log.AddRange(StartService(service.Groups[1].Value, 60, 60));
+            });
+        }
+
         private static LoggingObjCollection notYet(string member)
         {
             LoggingObjCollection log = new LoggingObjCollection();
@@ -235,16 +418,6 @@ namespace EvmeriaIMUpdate_Common
             return log;
         }
 
-        public static LoggingObjCollection StopService(string name, int seconds, int pauseMs) { return notYet("StopService"); }
-        public static LoggingObjCollection StartService(string name, int stopWaitSeconds, int startWaitSeconds) { return notYet("StartService"); }
-        public static LoggingObjCollection checkServiceStatus(string name, int seconds) { return notYet("checkServiceStatus"); }
-        public static LoggingObjCollection checkServiceStatusFinal(string name, int seconds, int startWaitMs) { return notYet("checkServiceStatusFinal"); }
-        public static LoggingObjCollection disableService(string name) { return notYet("disableService"); }
-        public static LoggingObjCollection UninstallService(string name) { return notYet("UninstallService"); }
-        public static string checkServiceExists(string name) { return "checkServiceExists is not implemented yet"; }
-        public static LoggingObjCollection InstallService(string name, string exePath) { return notYet("InstallService"); }
-        public static LoggingObjCollection checkA3Status() { return notYet("checkA3Status"); }
-        public static LoggingObjCollection restartPostGres() { return notYet("restartPostGres"); }
         public static LoggingObjCollection KillProcess(string name, int onlyKill) { return notYet("KillProcess"); }
         public static LoggingObjCollection ModifyINI(string path, string addIfMissing, string section, string entry) { return notYet("ModifyINI"); }
         public static LoggingObjCollection DeleteFile(string folder, string file) { return notYet("DeleteFile"); }
