@@ -675,10 +675,10 @@ namespace BradaVel
 
                                             if (!File.Exists(value5))
                                             {
-                                                // Here value1 holds the system, so value2 goes in
-                                                // the location position and name in the param1
+                                                // Here value1 holds the system, so name is the
+                                                // file to run and value2 goes in the param1
                                                 // position, unlike the executeexecutable branches.
-                                                LoggingCol(Common.executeExecutable(value2, name, value3, Int32.Parse(value4)));
+                                                LoggingCol(Common.executeExecutable(name, value2, value3, Int32.Parse(value4)));
                                             }
                                             else
                                             {

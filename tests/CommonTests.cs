@@ -28,6 +28,46 @@ namespace BradaVel.Tests
         }
     }
 
+    public class FileTests
+    {
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "evmeria-file-tests", Guid.NewGuid().ToString());
+
+        public FileTests()
+        {
+            Directory.CreateDirectory(folder);
+        }
+
+        [Fact]
+        public void ModifyINIReplacesAddsOrLeaves()
+        {
+            string ini = Path.Combine(folder, "test.ini");
+            File.WriteAllText(ini, "[Site]\nA=1\n\n[Other]\nC=1\n");
+
+            Assert.True(Common.ModifyINI(ini, "0", "Site", "A=2").Single().Success);
+            Assert.True(Common.ModifyINI(ini, "1", "Site", "C=3").Single().Success);
+            Assert.True(Common.ModifyINI(ini, "0", "Site", "D=4").Single().Success);
+            Assert.True(Common.ModifyINI(ini, "1", "New", "E=5").Single().Success);
+
+            Assert.Equal("[Site]\nA=2\nC=3\n\n[Other]\nC=1\n[New]\nE=5\n", File.ReadAllText(ini));
+        }
+
+        [Fact]
+        public void DownloadFilesKeepsToItsSystem()
+        {
+            string source = Path.Combine(folder, "source.txt");
+            File.WriteAllText(source, "component");
+            XDocument config = new XDocument(new XElement("config", new XElement("downloads",
+                new[] { "", "COKE", "7UP" }.Select(system => new XElement("download", new XAttribute("releasetype", "live"), new XAttribute("system", system),
+                    new XAttribute("url", new Uri(source).AbsoluteUri), new XAttribute("destination", Path.Combine(folder, "out", system + "all.txt")))))));
+
+            Assert.All(Common.downloadFiles(config, "live", "COKE"), entry => Assert.True(entry.Success));
+
+            Assert.True(File.Exists(Path.Combine(folder, "out", "all.txt")));
+            Assert.Equal("component", File.ReadAllText(Path.Combine(folder, "out", "COKEall.txt")));
+            Assert.False(File.Exists(Path.Combine(folder, "out", "7UPall.txt")));
+        }
+    }
+
     [Collection("stand-ins")]
     public class ServiceTests
     {

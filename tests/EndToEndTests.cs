@@ -81,5 +81,26 @@ namespace BradaVel.Tests
             Assert.Contains("FAILED 1060", EndToEndRun.Shell("stubs/sc query Evmeria.Demo"));
             Assert.Contains("4  RUNNING", EndToEndRun.Shell("stubs/sc query A3"));
         }
+
+        [Fact]
+        public void FileProgramDownloadAndConfigCommands()
+        {
+            string host = Path.Combine(EndToEndRun.Work, "host");
+            Assert.Equal("[Site_AB1]\nServer=regulator.example\nPort=80\nTls=1.2\n\n[Other]\nServer=other.example\n", File.ReadAllText(Path.Combine(host, "Evmeria.ini")));
+            Assert.Contains("ModifyINI: Legacy is not in [Site_AB1]", run.Log);
+            Assert.False(File.Exists(Path.Combine(host, "old.log")));
+            Assert.Equal("Evmeria ADC component, release 2\n", File.ReadAllText(Path.Combine(host, "ADC/Evmeria.ADC.dll")));
+            Assert.True(File.Exists(Path.Combine(host, "Guardian/Evmeria.Guardian.dll")));
+            Assert.False(File.Exists(Path.Combine(host, "Updates/live/ADC/Evmeria.ADC.x86.dll")));
+            Assert.Contains("<add key=\"SiteCode\" value=\"AB1_PRC\" />", File.ReadAllText(Path.Combine(host, "Regulator/Evmeria.Orpheus.Service.Regulator.Lte.exe.config")));
+            Assert.Contains("<add key=\"SecurityProtocol\" value=\"Tls12\" />", File.ReadAllText(Path.Combine(host, "Regulator/Evmeria.Orpheus.Service.Regulator.Lte.exe.config")));
+            Assert.Contains("<add key=\"SiteCode\" value=\"AB1\" />", File.ReadAllText(Path.Combine(host, "Regulator/Evmeria.Orpheus.Service.Regulator.exe.config")));
+            Assert.Contains("executeExecutable: Started /bin/sleep 300", run.Log);
+            Assert.Contains("KillProcess: Ended 1 sleep process(es)", run.Log);
+            Assert.True(File.Exists(Path.Combine(host, "bysystem.txt")));
+            Assert.Contains("executeExecutable: /tmp/evmeria/host/bysystem.txt already exists", run.Log);
+            Assert.Contains("executeExecutable: Skipped /bin/touch. Not required for this system.", run.Log);
+            Assert.False(File.Exists(Path.Combine(host, "pacs.txt")));
+        }
     }
 }

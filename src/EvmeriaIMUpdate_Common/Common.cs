@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Security.Principal;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -411,6 +412,210 @@ namespace EvmeriaIMUpdate_Common
             });
         }
 
+        /// <summary>
+        /// Ends the processes of that name: at once with onlyKill 1; with 0 they are asked to close
+        /// first, and what is left after 10 s is killed.
+        /// </summary>
+        public static LoggingObjCollection KillProcess(string name, int onlyKill)
+        {
+            return run("KillProcess", log =>
+            {
+                Process[] processes = Process.GetProcessesByName(name);
+                if (onlyKill == 0)
+                {
+                    DateTime deadline = DateTime.Now.AddSeconds(10);
+                    foreach (Process process in processes)
+                    {
+                        process.CloseMainWindow();
+                    }
+                    foreach (Process process in processes)
+                    {
+                        process.WaitForExit(Math.Max(0, (int)(deadline - DateTime.Now).TotalMilliseconds));
+                    }
+                }
+                foreach (Process process in processes.Where(process => !process.HasExited))
+                {
+                    process.Kill();
+                }
+                log.Add("KillProcess", processes.Length == 0 ? name + " is not running" : "Ended " + processes.Length + " " + name + " process(es)", true, true);
+            });
+        }
+
+        /// <summary>
+        /// Sets entry (key=value) in [section] of the INI file; a key that isn't there is added
+        /// (with its section) only when addIfMissing is "1".
+        /// </summary>
+        public static LoggingObjCollection ModifyINI(string path, string addIfMissing, string section, string entry)
+        {
+            return run("ModifyINI", log =>
+            {
+                List<string> lines = File.Exists(path) ? File.ReadAllLines(path).ToList() : new List<string>();
+                string key = entry.Split('=')[0].Trim();
+                int start = lines.FindIndex(line => line.Trim().Equals("[" + section + "]", StringComparison.OrdinalIgnoreCase));
+                int end = start < 0 ? lines.Count : lines.FindIndex(start + 1, line => line.TrimStart().StartsWith("["));
+                end = end < 0 ? lines.Count : end;
+                while (end > start + 1 && lines[end - 1].Trim() == "")
+                {
+                    end--;
+                }
+                int found = start < 0 ? -1 : lines.FindIndex(start + 1, end - start - 1, line => line.Split('=')[0].Trim().Equals(key, StringComparison.OrdinalIgnoreCase));
+                if (found >= 0)
+                {
+                    lines[found] = entry;
+                }
+                else if (addIfMissing == "1")
+                {
+                    if (start < 0)
+                    {
+                        lines.Add("[" + section + "]");
+                        end = lines.Count;
+                    }
+                    lines.Insert(end, entry);
+                }
+                else
+                {
+                    log.Add("ModifyINI", key + " is not in [" + section + "] of " + path + ", left as it is", true, true);
+                    return;
+                }
+                File.WriteAllLines(path, lines);
+                log.Add("ModifyINI", (found >= 0 ? "Set " : "Added ") + entry + " in [" + section + "] of " + path, true, true);
+            });
+        }
+
+        public static LoggingObjCollection DeleteFile(string folder, string file)
+        {
+            return run("DeleteFile", log =>
+            {
+                string path = Path.Combine(folder, file);
+                bool existed = File.Exists(path);
+                File.Delete(path);
+                log.Add("DeleteFile", path + (existed ? " deleted" : " does not exist"), true, true);
+            });
+        }
+
+        /// <summary>
+        /// Starts the program with both parameters, then sleeps sleepMs.
+        /// </summary>
+        public static LoggingObjCollection executeExecutable(string path, string param1, string param2, int sleepMs)
+        {
+            return run("executeExecutable", log =>
+            {
+                string arguments = (param1 + " " + param2).Trim();
+                Process.Start(new ProcessStartInfo(path, arguments) { UseShellExecute = false }).Dispose();
+                Thread.Sleep(sleepMs);
+                log.Add("executeExecutable", "Started " + path + " " + arguments, true, true);
+            });
+        }
+
+        /// <summary>
+        /// Fetches each download of the release that is for every system or for this one.
+        /// </summary>
+        public static LoggingObjCollection downloadFiles(XDocument config, string releaseType, string system)
+        {
+            LoggingObjCollection log = new LoggingObjCollection();
+            foreach (XElement download in entries(config, "downloads", "download", releaseType))
+            {
+                string url = (string)download.Attribute("url");
+                string destination = (string)download.Attribute("destination");
+                string only = (string)download.Attribute("system") ?? "";
+                if (only != "" && !only.Equals(system, StringComparison.OrdinalIgnoreCase))
+                {
+                    log.Add("downloadFiles", "Skipped " + url + ", it is for " + only, true, false);
+                    continue;
+                }
+                log.AddRange(run("downloadFiles", downloaded =>
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(destination));
+                    using (WebClient client = new WebClient())
+                    {
+                        client.DownloadFile(url, destination);
+                    }
+                    downloaded.Add("downloadFiles", "Downloaded " + url + " to " + destination, true, true);
+                }));
+            }
+            return log;
+        }
+
+        /// <summary>
+        /// Sets the config's settings, NATCODE replaced by code, in the appSettings of each
+        /// regulator .exe.config of that type.
+        /// </summary>
+        private static LoggingObjCollection updateRegulatorConfig(string eventStr, string type, XDocument config, string releaseType, string code)
+        {
+            return run(eventStr, log =>
+            {
+                List<XElement> regulators = entries(config, "regulatorconfigs", "regulatorconfig", releaseType).Where(el => (string)el.Attribute("type") == type).ToList();
+                if (regulators.Count == 0)
+                {
+                    throw new Exception("No " + type + " regulatorconfig for release type " + releaseType);
+                }
+                foreach (XElement regulator in regulators)
+                {
+                    string path = (string)regulator.Attribute("path");
+                    XDocument regulatorConfig = XDocument.Load(path);
+                    XElement appSettings = regulatorConfig.Root.Element("appSettings");
+                    if (appSettings == null)
+                    {
+                        appSettings = new XElement("appSettings");
+                        regulatorConfig.Root.Add(appSettings);
+                    }
+                    foreach (XElement setting in regulator.Elements("setting"))
+                    {
+                        string key = (string)setting.Attribute("key");
+                        XElement add = appSettings.Elements("add").FirstOrDefault(el => (string)el.Attribute("key") == key);
+                        if (add == null)
+                        {
+                            add = new XElement("add", new XAttribute("key", key));
+                            appSettings.Add(add);
+                        }
+                        add.SetAttributeValue("value", ((string)setting.Attribute("value")).Replace("NATCODE", code));
+                    }
+                    regulatorConfig.Save(path);
+                    log.Add(eventStr, "Updated " + path, true, true);
+                }
+            });
+        }
+
+        public static LoggingObjCollection updateRegulatorLteConfigAWS(XDocument config, string releaseType, string code)
+        {
+            return updateRegulatorConfig("updateRegulatorLteConfigAWS", "lte", config, releaseType, code);
+        }
+
+        public static LoggingObjCollection updateRegulatorConfigAWS(XDocument config, string releaseType, string code)
+        {
+            return updateRegulatorConfig("updateRegulatorConfigAWS", "regulator", config, releaseType, code);
+        }
+
+        /// <summary>
+        /// Copies every file of InstallPath/Updates/releaseType/component over InstallPath/component.
+        /// </summary>
+        private static LoggingObjCollection installComponent(string eventStr, string component, string releaseType)
+        {
+            return run(eventStr, log =>
+            {
+                string installPath = (string)hostValue("InstallPath");
+                string source = Path.Combine(installPath, "Updates", releaseType, component);
+                string target = Path.Combine(installPath, component);
+                string[] files = Directory.GetFiles(source);
+                Directory.CreateDirectory(target);
+                foreach (string file in files)
+                {
+                    File.Copy(file, Path.Combine(target, Path.GetFileName(file)), true);
+                }
+                log.Add(eventStr, "Copied " + files.Length + " files from " + source + " to " + target, true, true);
+            });
+        }
+
+        public static LoggingObjCollection evmeriaADC(string releaseType)
+        {
+            return installComponent("evmeriaADC", "ADC", releaseType);
+        }
+
+        public static LoggingObjCollection evmeriaGuardian(string releaseType)
+        {
+            return installComponent("evmeriaGuardian", "Guardian", releaseType);
+        }
+
         private static LoggingObjCollection notYet(string member)
         {
             LoggingObjCollection log = new LoggingObjCollection();
@@ -418,15 +623,6 @@ namespace EvmeriaIMUpdate_Common
             return log;
         }
 
-        public static LoggingObjCollection KillProcess(string name, int onlyKill) { return notYet("KillProcess"); }
-        public static LoggingObjCollection ModifyINI(string path, string addIfMissing, string section, string entry) { return notYet("ModifyINI"); }
-        public static LoggingObjCollection DeleteFile(string folder, string file) { return notYet("DeleteFile"); }
-        public static LoggingObjCollection executeExecutable(string path, string param1, string param2, int sleepMs) { return notYet("executeExecutable"); }
-        public static LoggingObjCollection downloadFiles(XDocument config, string releaseType, string system) { return notYet("downloadFiles"); }
-        public static LoggingObjCollection updateRegulatorLteConfigAWS(XDocument config, string releaseType, string code) { return notYet("updateRegulatorLteConfigAWS"); }
-        public static LoggingObjCollection updateRegulatorConfigAWS(XDocument config, string releaseType, string code) { return notYet("updateRegulatorConfigAWS"); }
-        public static LoggingObjCollection evmeriaADC(string releaseType) { return notYet("evmeriaADC"); }
-        public static LoggingObjCollection evmeriaGuardian(string releaseType) { return notYet("evmeriaGuardian"); }
         public static Tuple<string, LoggingObjCollection> checkSQLLogin() { return Tuple.Create("", notYet("checkSQLLogin")); }
         public static LoggingObjCollection runCustomSQLFromXML(XDocument config, string releaseType, string name, int clinSysID) { return notYet("runCustomSQLFromXML"); }
         public static LoggingObjCollection runDownloadedPGSQLFiles(XDocument config, string releaseType, string clinSysName, int clinSysID, bool qa, int port) { return notYet("runDownloadedPGSQLFiles"); }
