@@ -1,7 +1,10 @@
 using EvmeriaIMUpdate_Common;
+using Microsoft.Win32;
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Xml.Linq;
 using Xunit;
 
@@ -98,6 +101,55 @@ namespace BradaVel.Tests
             Assert.Equal("false", Common.checkServiceExists("Nope"));
             Assert.True(Common.StopService("Nope", 1, 0).Single().Success);
             Assert.False(Common.checkServiceStatus("Nope", 0).Single().Success);
+        }
+    }
+
+    [Collection("stand-ins")]
+    public class SqlTests
+    {
+        private static void HostValue(string name, string value)
+        {
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Evmeria"))
+            {
+                key.SetValue(name, value);
+            }
+        }
+
+        [Fact]
+        public void FailingSqlFileStopsTheRestButNotInQA()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "evmeria-sql-tests");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "bad.sql"), "SELECT no_such_column FROM no_such_table;");
+            File.WriteAllText(Path.Combine(folder, "good.sql"), "SELECT 1;");
+            XDocument config = new XDocument(new XElement("config", new XElement("pgsqlfiles",
+                new[] { "bad.sql", "good.sql" }.Select(file => new XElement("pgsqlfile", new XAttribute("releasetype", "live"), new XAttribute("path", Path.Combine(folder, file)))))));
+            HostValue("PGConnectionString", "Host=127.0.0.1;Username=postgres;Password=evmeria-pg;Database=postgres");
+
+            Assert.Equal(new[] { false }, Common.runDownloadedPGSQLFiles(config, "live", "Evmeria RIS", 27, false, 5432).Select(entry => entry.Success));
+            Assert.Equal(new[] { false, true }, Common.runDownloadedPGSQLFiles(config, "live", "Evmeria RIS", 27, true, 5432).Select(entry => entry.Success));
+        }
+
+        [Fact]
+        public void WrongPasswordFailsTheLogin()
+        {
+            using (Process server = Process.Start(new ProcessStartInfo(Path.Combine(EndToEndRun.Top, "stubs/sqlserver"), "14330 /dev/null evmeria right") { UseShellExecute = false }))
+            {
+                try
+                {
+                    HostValue("SQLConnectionString", "Server=127.0.0.1,14330;User ID=evmeria;Password=wrong;Database=evmeria");
+                    Thread.Sleep(1000);
+
+                    Tuple<string, Common.LoggingObjCollection> login = Common.checkSQLLogin();
+
+                    Assert.Equal("", login.Item1);
+                    Assert.Contains("Login failed for user 'evmeria'.", login.Item2.Single(entry => !entry.Success).MessageStr);
+                }
+                finally
+                {
+                    server.Kill();
+                }
+            }
         }
     }
 }

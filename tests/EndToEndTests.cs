@@ -1,3 +1,4 @@
+using Npgsql;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -101,6 +102,24 @@ namespace BradaVel.Tests
             Assert.Contains("executeExecutable: /tmp/evmeria/host/bysystem.txt already exists", run.Log);
             Assert.Contains("executeExecutable: Skipped /bin/touch. Not required for this system.", run.Log);
             Assert.False(File.Exists(Path.Combine(host, "pacs.txt")));
+        }
+
+        [Fact]
+        public void SqlCommands()
+        {
+            Assert.Contains("checkSQLLogin: Logged in to 127.0.0.1,1433", run.Log);
+            string batches = File.ReadAllText(Path.Combine(EndToEndRun.Work, "sqlserver.jsonl"));
+            Assert.Contains("UPDATE Settings SET Value = 'Tls12' WHERE Name = 'SecurityProtocol'", batches);
+            Assert.Contains("UPDATE Settings SET Value = 'AB1' WHERE Name = 'Site'", batches);
+            Assert.DoesNotContain("PacsProtocol", batches);
+            Assert.Contains("runDownloadedPGSQLFiles: Ran /tmp/evmeria/downloads/02_settings.sql for Evmeria RIS", run.Log);
+            Assert.DoesNotContain("missing.sql", run.Log);
+            using (NpgsqlConnection connection = new NpgsqlConnection("Host=127.0.0.1;Username=postgres;Password=evmeria-pg;Database=postgres"))
+            using (NpgsqlCommand command = new NpgsqlCommand("SELECT value FROM evmeria_regulator_settings WHERE name = 'SecurityProtocol'", connection))
+            {
+                connection.Open();
+                Assert.Equal("Tls12", command.ExecuteScalar());
+            }
         }
     }
 }

@@ -1,7 +1,9 @@
 using EvmeriaIMInstallerLte.IMKeyDeliveryAWS;
 using Microsoft.Win32;
+using Npgsql;
 using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -616,15 +618,98 @@ namespace EvmeriaIMUpdate_Common
             return installComponent("evmeriaGuardian", "Guardian", releaseType);
         }
 
-        private static LoggingObjCollection notYet(string member)
+        /// <summary>
+        /// Whether a customsql or pgsqlfile entry is for every clinical system or for this one.
+        /// </summary>
+        private static bool forClinSys(XElement entry, int clinSysID)
         {
-            LoggingObjCollection log = new LoggingObjCollection();
-            log.Add(member, member + " is not implemented yet", false, true);
-            return log;
+            string only = (string)entry.Attribute("clinsysid") ?? "";
+            return only == "" || only == clinSysID.ToString();
         }
 
-        public static Tuple<string, LoggingObjCollection> checkSQLLogin() { return Tuple.Create("", notYet("checkSQLLogin")); }
-        public static LoggingObjCollection runCustomSQLFromXML(XDocument config, string releaseType, string name, int clinSysID) { return notYet("runCustomSQLFromXML"); }
-        public static LoggingObjCollection runDownloadedPGSQLFiles(XDocument config, string releaseType, string clinSysName, int clinSysID, bool qa, int port) { return notYet("runDownloadedPGSQLFiles"); }
+        /// <summary>
+        /// The host's SQL Server connection string, opened once to prove its login; "" when it fails.
+        /// </summary>
+        public static Tuple<string, LoggingObjCollection> checkSQLLogin()
+        {
+            return logged("checkSQLLogin", () =>
+            {
+                string connectionString = (string)hostValue("SQLConnectionString");
+                using (SqlConnection connection = new SqlConnection(connectionString))
+                {
+                    connection.Open();
+                }
+                return connectionString;
+            }, "", true, connectionString => "Logged in to " + new SqlConnectionStringBuilder(connectionString).DataSource);
+        }
+
+        /// <summary>
+        /// Runs, in order, the customsql entries of the release with that name for this clinical system.
+        /// </summary>
+        public static LoggingObjCollection runCustomSQLFromXML(XDocument config, string releaseType, string name, int clinSysID)
+        {
+            return run("runCustomSQLFromXML", log =>
+            {
+                List<XElement> sqls = entries(config, "customsql", "sql", releaseType).Where(el => (string)el.Attribute("name") == name && forClinSys(el, clinSysID)).ToList();
+                if (sqls.Count == 0)
+                {
+                    throw new Exception("No customsql named " + name + " for release type " + releaseType + " and ClinSysID " + clinSysID);
+                }
+                Tuple<string, LoggingObjCollection> login = checkSQLLogin();
+                log.AddRange(login.Item2);
+                if (login.Item1 == "")
+                {
+                    return;
+                }
+                using (SqlConnection connection = new SqlConnection(login.Item1))
+                {
+                    connection.Open();
+                    foreach (XElement sql in sqls)
+                    {
+                        using (SqlCommand command = new SqlCommand(sql.Value, connection))
+                        {
+                            command.ExecuteNonQuery();
+                        }
+                        log.Add("runCustomSQLFromXML", "Ran " + name + ": " + sql.Value, true, true);
+                    }
+                }
+            });
+        }
+
+        /// <summary>
+        /// Runs each pgsqlfile of the release for this clinical system on PostgreSQL at that port. A
+        /// failing file stops the rest, except in a QA run, which goes on so that testers see every failure.
+        /// </summary>
+        public static LoggingObjCollection runDownloadedPGSQLFiles(XDocument config, string releaseType, string clinSysName, int clinSysID, bool qa, int port)
+        {
+            return run("runDownloadedPGSQLFiles", log =>
+            {
+                NpgsqlConnectionStringBuilder builder = new NpgsqlConnectionStringBuilder((string)hostValue("PGConnectionString")) { Port = port };
+                using (NpgsqlConnection connection = new NpgsqlConnection(builder.ConnectionString))
+                {
+                    connection.Open();
+                    foreach (XElement file in entries(config, "pgsqlfiles", "pgsqlfile", releaseType).Where(el => forClinSys(el, clinSysID)))
+                    {
+                        string path = (string)file.Attribute("path");
+                        try
+                        {
+                            using (NpgsqlCommand command = new NpgsqlCommand(File.ReadAllText(path), connection))
+                            {
+                                command.ExecuteNonQuery();
+                            }
+                            log.Add("runDownloadedPGSQLFiles", "Ran " + path + " for " + clinSysName, true, true);
+                        }
+                        catch (Exception ex)
+                        {
+                            log.Add("runDownloadedPGSQLFiles", path + " failed for " + clinSysName + ": " + ex.Message + (qa ? "" : ". The files after it are not run"), false, true);
+                            if (!qa)
+                            {
+                                break;
+                            }
+                        }
+                    }
+                }
+            });
+        }
     }
 }

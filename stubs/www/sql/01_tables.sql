@@ -1,0 +1,2 @@
+DROP TABLE IF EXISTS evmeria_regulator_settings;
+CREATE TABLE evmeria_regulator_settings (name text PRIMARY KEY, value text NOT NULL);
