@@ -33,10 +33,14 @@ namespace BradaVel.Tests
 
     public class FileTests
     {
-        private readonly string folder = Path.Combine(Path.GetTempPath(), "evmeria-file-tests", Guid.NewGuid().ToString());
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "evmeria-file-tests");
 
         public FileTests()
         {
+            if (Directory.Exists(folder))
+            {
+                Directory.Delete(folder, true);
+            }
             Directory.CreateDirectory(folder);
         }
 
@@ -52,6 +56,18 @@ namespace BradaVel.Tests
             Assert.True(Common.ModifyINI(ini, "1", "New", "E=5").Single().Success);
 
             Assert.Equal("[Site]\nA=2\nC=3\n\n[Other]\nC=1\n[New]\nE=5\n", File.ReadAllText(ini));
+        }
+
+        [Fact]
+        public void RemoveLogFileDeletesOnlyALogPast5MB()
+        {
+            File.WriteAllBytes(Path.Combine(folder, "big.log"), new byte[5 * 1024 * 1024 + 1]);
+            File.WriteAllBytes(Path.Combine(folder, "small.log"), new byte[5 * 1024 * 1024]);
+
+            Common.removeLogFile(folder);
+
+            Assert.False(File.Exists(Path.Combine(folder, "big.log")));
+            Assert.True(File.Exists(Path.Combine(folder, "small.log")));
         }
 
         [Fact]
