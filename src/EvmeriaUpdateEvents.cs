@@ -145,12 +145,16 @@ namespace BradaVel
         }
 
         /// <summary>
-        /// Refresh repaints the label at once rather than waiting for the next paint message.
+        /// Refresh repaints the label at once rather than waiting for the next paint message. The
+        /// worker calls this, so the label is changed on the UI thread.
         /// </summary>
         private void setProgress(string text)
         {
-            InstallProgressLabel.Text = text;
-            InstallProgressLabel.Refresh();
+            Invoke((MethodInvoker)delegate
+            {
+                InstallProgressLabel.Text = text;
+                InstallProgressLabel.Refresh();
+            });
         }
 
         /// <summary>
@@ -187,13 +191,13 @@ namespace BradaVel
                 Logging("COMPLETE!", "Overall result = " + Result.ToString().Replace("True", "SUCCESS").Replace("False", "FAILED check log"), true, false);
 
                 // This is set to the success title first and replaced below when Result is false.
-                Text = Application.ProductName + " - Install completed successfully!";
+                Invoke((MethodInvoker)delegate { Text = Application.ProductName + " - Install completed successfully!"; });
 
                 if (!Result)
                 {
 
                     Logging("ERRORS listed above are as follows", errorMessages, true, false);
-                    Text = "EvmeriaIMInstallerLte - completed with ERRORS!";
+                    Invoke((MethodInvoker)delegate { Text = "EvmeriaIMInstallerLte - completed with ERRORS!"; });
 
 
                 }
@@ -201,8 +205,11 @@ namespace BradaVel
             }
             catch
             {
-                Application.Exit();
-                Close();
+                Invoke((MethodInvoker)delegate
+                {
+                    Application.Exit();
+                    Close();
+                });
             }
 
         }
@@ -329,8 +336,8 @@ namespace BradaVel
             }
 
 
-            // Timing is read at 623, before the web report and the final pause, so the reported
-            // minutes leave those out.
+            // Timing is read after the commands, before the web report and the final pause, so
+            // the reported minutes leave those out.
             DateTime TSStart = DateTime.Now;
 
 
@@ -740,8 +747,11 @@ namespace BradaVel
 
             // Keeps the final message on screen for 10 seconds before the application exits.
             Thread.Sleep(10000);
-            Application.Exit();
-            Close();
+            Invoke((MethodInvoker)delegate
+            {
+                Application.Exit();
+                Close();
+            });
         }
     }
 }

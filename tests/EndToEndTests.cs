@@ -67,6 +67,33 @@ namespace BradaVel.Tests
             Assert.Contains("\"installerVersion\": \"1.0.0.0 - Evmeria Regulator TLS 1.2 Update\"", run.Reports);
         }
 
+        /// <summary>
+        /// Runs the start again with Windows Forms' cross-thread check on, which Mono leaves off: the
+        /// worker's progress, title and close calls must reach the form through its own thread, or
+        /// the run stops at its first progress line and never closes.
+        /// </summary>
+        [Fact]
+        public void RunsAndClosesWithCrossThreadCheckOn()
+        {
+            string wrap = "/tmp/evmeria-check";
+            Directory.CreateDirectory(wrap);
+            File.WriteAllText(Path.Combine(wrap, "Check.cs"), @"using System; using System.Linq; using System.Windows.Forms;
+static class Check {
+    static void On() { Control.CheckForIllegalCrossThreadCalls = true; }
+    static int Main(string[] args) {
+        AppDomain domain = AppDomain.CreateDomain(args[0], null, new AppDomainSetup { ApplicationBase = Environment.CurrentDirectory });
+        domain.DoCallBack(On);
+        return domain.ExecuteAssembly(args[0], args.Skip(1).ToArray());
+    }
+}");
+            File.WriteAllText(Path.Combine(wrap, "mono"), "#!/bin/sh\ncp " + wrap + "/Check.exe .\n/usr/bin/mono Check.exe \"$@\"\nrc=$?\nrm Check.exe\nexit $rc\n");
+            EndToEndRun.Shell("mcs -r:System.Windows.Forms -out:" + wrap + "/Check.exe " + wrap + "/Check.cs && chmod +x " + wrap + "/mono");
+
+            Assert.Equal("0", EndToEndRun.Shell("PATH=" + wrap + ":$PATH timeout 120 stubs/run >/dev/null 2>&1; echo $?").Trim());
+            string log = File.ReadAllText(Path.Combine(EndToEndRun.Top, "src/bin/Debug/net48/EvmeriaIMInstallerLte.log"));
+            Assert.Contains("COMPLETE!: Overall result = FAILED check log", log.Substring(log.LastIndexOf("-------------------STARTED-------------------")));
+        }
+
         [Fact]
         public void ServiceCommands()
         {
