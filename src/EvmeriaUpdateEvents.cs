@@ -248,10 +248,8 @@ namespace BradaVel
                         }
                         else
                         {
-                            // A failure also raises errorCount and is added to errorMessages,
-                            // which the final summary writes out.
-                            installSuccess = false;
-                            errorCount++;
+                            // A failure is also added to errorMessages, which the final summary
+                            // writes out.
                             w.WriteLine(DateTime.Now + " - " + eventStr + ": ***FAILED*** " + messageStr);
 
                             errorMessages += Environment.NewLine + "-------------------------------------" + DateTime.Now + " - " + eventStr + ": ***FAILED*** " + messageStr;
@@ -265,8 +263,8 @@ namespace BradaVel
                 //Can't log this time
             }
 
-            // This runs even when the file write failed, so the dashboard text and Result do not
-            // depend on the log being writable.
+            // This runs even when the file write failed, so the dashboard text, Result and the
+            // error count do not depend on the log being writable.
             if (returnToDash)
             {
 
@@ -285,10 +283,13 @@ namespace BradaVel
                 }
 
             }
-            // Any failed entry clears Result, whether or not it also goes to the dashboard.
+            // Any failed entry clears Result and raises errorCount, whether or not it also goes to
+            // the dashboard.
             if (!success)
             {
                 Result = false;
+                installSuccess = false;
+                errorCount++;
             }
 
 
