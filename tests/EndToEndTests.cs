@@ -20,9 +20,17 @@ namespace BradaVel.Tests
         public EndToEndRun()
         {
             Shell("stubs/run");
-            string log = File.ReadAllText(Path.Combine(Top, "src/bin/Debug/net48/EvmeriaIMInstallerLte.log"));
-            Log = log.Substring(log.LastIndexOf("-------------------STARTED-------------------"));
+            Log = LastRunLog();
             Reports = File.ReadAllText(Path.Combine(Work, "reports.jsonl"));
+        }
+
+        /// <summary>
+        /// The program's log from the start of its last run.
+        /// </summary>
+        public static string LastRunLog()
+        {
+            string log = File.ReadAllText(Path.Combine(Top, "src/bin/Debug/net48/EvmeriaIMInstallerLte.log"));
+            return log.Substring(log.LastIndexOf("-------------------STARTED-------------------"));
         }
 
         /// <summary>
@@ -90,8 +98,7 @@ static class Check {
             EndToEndRun.Shell("mcs -r:System.Windows.Forms -out:" + wrap + "/Check.exe " + wrap + "/Check.cs && chmod +x " + wrap + "/mono");
 
             Assert.Equal("0", EndToEndRun.Shell("PATH=" + wrap + ":$PATH timeout 120 stubs/run >/dev/null 2>&1; echo $?").Trim());
-            string log = File.ReadAllText(Path.Combine(EndToEndRun.Top, "src/bin/Debug/net48/EvmeriaIMInstallerLte.log"));
-            Assert.Contains("COMPLETE!: Overall result = FAILED check log", log.Substring(log.LastIndexOf("-------------------STARTED-------------------")));
+            Assert.Contains("COMPLETE!: Overall result = FAILED check log", EndToEndRun.LastRunLog());
         }
 
         [Fact]
