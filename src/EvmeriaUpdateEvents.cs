@@ -305,12 +305,7 @@ namespace BradaVel
 
             foreach (Common.LoggingObj item in loggingCol.ToList())
             {
-                string EventStr = item.EventStr;
-                string MessageStr = item.MessageStr;
-                bool Success = item.Success;
-                bool ReturnToDash = item.ReturnToDash;
-
-                Logging(EventStr, MessageStr, Success, ReturnToDash);
+                Logging(item.EventStr, item.MessageStr, item.Success, item.ReturnToDash);
 
             }
 
