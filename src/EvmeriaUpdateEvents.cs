@@ -224,22 +224,22 @@ namespace BradaVel
             try
             {
 
-                string adcLogFile = Application.StartupPath + "\\EvmeriaIMInstallerLte.log";
+                string logFile = Application.StartupPath + "\\EvmeriaIMInstallerLte.log";
 
                 //No log file exits, start a new one
-                if (!(File.Exists(adcLogFile)))
+                if (!(File.Exists(logFile)))
                 {
                     // A new file gets a "Log started" header before its first entry.
-                    using (StreamWriter newADCLogFile = File.CreateText(adcLogFile))
+                    using (StreamWriter newLogFile = File.CreateText(logFile))
                     {
-                        newADCLogFile.WriteLine(DateTime.Now + " - Log started");
-                        newADCLogFile.WriteLine(DateTime.Now + " - " + eventStr + ": " + messageStr);
+                        newLogFile.WriteLine(DateTime.Now + " - Log started");
+                        newLogFile.WriteLine(DateTime.Now + " - " + eventStr + ": " + messageStr);
                     }
                 }
                 else
                 {
 
-                    using (StreamWriter w = File.AppendText(adcLogFile))
+                    using (StreamWriter w = File.AppendText(logFile))
                     {
 
                         if (success)
